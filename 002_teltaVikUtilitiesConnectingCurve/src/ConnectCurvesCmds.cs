@@ -33,10 +33,10 @@ namespace teltaVik.Utilities.ConnectingCurves
                     //対象ラインコレクション
                     ACED.Editor ed = doc.Editor;
                     // With CommandFlags.UsePickSet, objects selected before the command are read
-                    // first. Only a Cancel status from that read falls back to an interactive
-                    // prompt.
+                    // first. Only an Error status from that read, meaning there was none, falls
+                    // back to an interactive prompt.
                     PromptSelectionResult filterRes = ed.SelectImplied();
-                    if (filterRes.Status == PromptStatus.Cancel)
+                    if (filterRes.Status == PromptStatus.Error)
                     {
                         PromptSelectionOptions pso = new PromptSelectionOptions();
                         pso.MessageForAdding = "\nSelect curves : ";
@@ -133,7 +133,7 @@ namespace teltaVik.Utilities.ConnectingCurves
 
                             //--- 連結直線を作成
                             System.Collections.Hashtable ht = ca.GetContainCurves();
-                            // The table is a copy keyed by increasing integers, and its values are
+                            // The table is keyed by each id's hash code, and its values are
                             // ObjectIds. Hashtable enumeration order is not the key order.
                             if (ht.Count > 0)
                             {
@@ -224,8 +224,7 @@ namespace teltaVik.Utilities.ConnectingCurves
 
                             //--- 削除対象のリストが存在する場合には結合ラインを削除する
                             List<ObjectId> list = ca.GetRemoveCurves();
-                            // The list holds only the chain built by the last Run pass, not every
-                            // chain found.
+                            // The list holds the curves absorbed into every chain found.
                             if (list.Count > 0)
                             {
                                 //プロンプトメッセージのフォーマット
@@ -298,7 +297,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                     //対象ラインコレクション
                     ACED.Editor ed = doc.Editor;
                     PromptSelectionResult filterRes = ed.SelectImplied();
-                    if (filterRes.Status == PromptStatus.Cancel)
+                    if (filterRes.Status == PromptStatus.Error)
                     {
                         PromptSelectionOptions pso = new PromptSelectionOptions();
                         pso.MessageForAdding = "\nSelect lines : ";
@@ -528,7 +527,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                     //対象ラインコレクション
                     ACED.Editor ed = doc.Editor;
                     PromptSelectionResult filterRes = ed.SelectImplied();
-                    if (filterRes.Status == PromptStatus.Cancel)
+                    if (filterRes.Status == PromptStatus.Error)
                     {
                         PromptSelectionOptions pso = new PromptSelectionOptions();
                         pso.MessageForAdding = "\nSelect polylines : ";

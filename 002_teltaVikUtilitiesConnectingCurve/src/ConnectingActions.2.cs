@@ -10,7 +10,7 @@ namespace teltaVik.Utilities.ConnectingCurves
     /// <summary>
     /// つなぎ処理で扱うユーティリティクラスです。
     /// </summary>
-    internal class ConnectingActions
+    internal partial class ConnectingActions
     {
         //--- Members
         /// <summary>
@@ -33,71 +33,6 @@ namespace teltaVik.Utilities.ConnectingCurves
         /// 処理中の判定に用いる制限値
         /// </summary>
         private double _limits = 0.0;
-
-        /// <summary>
-        /// 指定したラインを起点に結合できるラインがあるか調査し、見つかった場合には図面化のへの準備します。
-        /// </summary>
-        public void Run()
-        {
-            SimpleCurveInfo findData = null;
-            for (int i = 0; i < _values.Count; i++)
-            {
-                SimpleCurveInfo data = _values[i];
-                if (!data._isJoined)
-                {
-                    //新しく見つけたライン同士の対応に関しては新たな文字を登録しない(中の要素を起点にして結合する)
-                    _list.Clear();
-                    // The chain list and table are reset for each unjoined start curve. After the
-                    // loop, only the last chain attempted remains for the caller.
-                    _ht.Clear();
-
-                    // A chain always begins with its seed curve, whose neighbours are then
-                    // inserted before or after it.
-                    _list.Add(data._objectId);
-                    ACDB.Curve cvS = _trans.GetObject(data._objectId, OpenMode.ForRead) as ACDB.Curve;
-                    if (null == cvS) continue;
-                    // A seed with no neighbour within the tolerance is skipped, and no entry is
-                    // added to the table for it.
-                    if (!HactCurve(ref cvS, data, ref findData, ref _limits))
-                    {
-                        continue;
-                    }
-
-                    //再チェック開始
-                    _values[i] = data;
-                    // Resets the consecutive-miss counter before the recursive search from the
-                    // found neighbour.
-                    _i = 0;
-                    FindCurves(ref findData, ref _limits);
-
-                    //登録されたライン(繋がった複数のラインのリスト)
-                    if (_list.Count > 1)
-                    {
-                        // Only the first two ids of a chain are stored. _key is never reset, so
-                        // keys stay unique across Run calls.
-                        _ht.Add(_key++, _list[0]);
-                        _ht.Add(_key++, _list[1]);
-                    }
-                }
-            }
-        }
-
-        /// <summary>
-        /// つなぎ処理で用いられるクラスのコンストラクタです。
-        /// </summary>
-        /// <param name="trans">トランザクション管理オブジェクト。</param>
-        /// <param name="values">処理対象のライン情報のリスト。</param>
-        /// <param name="limits">制限値。</param>
-        public ConnectingActions(ACDB.Transaction trans, ref List<SimpleCurveInfo> values, ref double limits)
-        {
-            // The caller's list object itself is kept, not a copy. The tolerance is copied by
-            // value.
-            _trans = trans;
-            _values = values;
-            _list = new List<ACDB.ObjectId>();
-            _ht = new Hashtable();
-            _limits = limits;
-        }
 
         /// <summary>
         /// 引数を参照渡しで受け取り、関数を抜ける時点でどのラインとどのラインを消してつなぐのかを登録します。
@@ -289,28 +224,6 @@ namespace teltaVik.Utilities.ConnectingCurves
                     }
                 }
             }
-        }
-
-        /// <summary>
-        /// ラインを結合する処理で結合に関わるラインのコレクションリストを取得します。
-        /// </summary>
-        /// <returns>最初と2つ目のラインとみなす(それ以上の2つ以上の場合は多角形を形成します。)</returns>
-        public Hashtable GetContainCurves()
-        {
-            // Shallow clone. ObjectIds are value types, so a later Run that clears _ht leaves the
-            // returned table unchanged.
-            return (Hashtable)_ht.Clone();
-        }
-
-        /// <summary>
-        /// 登録されたラインのリストを取得します。
-        /// </summary>
-        /// <returns>削除するオブジェクトIDの一覧</returns>
-        public List<ACDB.ObjectId> GetRemoveCurves()
-        {
-            // Returns the live list rather than a copy, so a further Run call would change what
-            // the caller holds.
-            return _list;
         }
     }
 }

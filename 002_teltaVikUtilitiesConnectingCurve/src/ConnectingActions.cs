@@ -9,7 +9,7 @@ namespace teltaVik.Utilities.ConnectingCurves
     /// <summary>
     /// ConnectingActions 클래스.
     /// </summary>
-    class ConnectingActions
+    partial class ConnectingActions
     {
         /// <summary>
         /// _curveInfos holds the caller's list, so the _isJoined flags and updated ends set here

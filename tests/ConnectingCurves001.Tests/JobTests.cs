@@ -1,0 +1,44 @@
+using System.Linq;
+
+using Xunit;
+
+namespace ConnectingCurves001.Tests
+{
+    /// <summary>One test a command, each run as the host runs it.</summary>
+    public class JobTests
+    {
+        [Fact]
+        public void LoadingPrintsTheBanner()
+        {
+            Host.Run("LINE 0,0 10,0\nLINE 10,0 20,0\nCIRCLE 50,50 5", "");
+
+            Assert.Contains("\nConnectCurves application for AutoCAD(LT) 2010~2018,", Host.Output);
+            Assert.Contains("\n\nSuccess Loaded...^^;", Host.Output);
+        }
+
+        [Fact]
+        public void CcvsJoinsCurvesWithinTheLimitIntoOnePolylineAndErasesThem()
+        {
+            string[] left = Host.Run("LINE 0,0 10,0\nLINE 10.3,0 20,0\nLINE 20,0 30,0\nCIRCLE 50,50 5", "CCVS\nALL\n0.5\nYes\n");
+
+            Assert.Equal(new[] { "CIRCLE 50,50 5", "PLINE 0,0 10,0 10.3,0 20,0 20,0 30,0" }, left);
+            Assert.Contains("\nThere are 3 connecting objects. Do you want to delete ? (Y/N)", Host.Output);
+        }
+
+        [Fact]
+        public void Ls2aReplacesAChainOfLinesByTheArcThroughItsEndsAndMiddle()
+        {
+            string[] left = Host.Run("LINE -4,3 0,5\nLINE 0,5 4,3\nLINE 10,0 20,0", "LS2A\nALL\n");
+
+            Assert.Equal(new[] { "LINE 10,0 20,0", "ARC 0,0 5 36.8699 143.1301" }, left);
+        }
+
+        [Fact]
+        public void Br2oDrawsARedLineOverTheCapOfAUTurn()
+        {
+            string[] left = Host.Run("PLINE 50,0 150,0 150,10 50,10 50,20\nPLINE 0,30 10,30 10,40\nLINE 0,0 10,0", "BR2O\nALL\n");
+
+            Assert.Equal(new[] { "LINE 150,0 150,10 color=1" }, left.Skip(3));
+        }
+    }
+}
