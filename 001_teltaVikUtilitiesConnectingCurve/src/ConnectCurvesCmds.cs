@@ -152,8 +152,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                                             // segments down. The segment that moves into slot i is
                                             // then skipped, so one pass may leave some of them in
                                             // place. Zero-length line segments within 1e-7 are
-                                            // dropped, and each arc segment loses its vertex,
-                                            // which flattens it to a straight span.
+                                            // dropped, and arc segments are kept.
                                             for (int i = 0; i < connectingPolyline.NumberOfVertices; i++)
                                             {
                                                 switch (connectingPolyline.GetSegmentType(i))
@@ -165,7 +164,6 @@ namespace teltaVik.Utilities.ConnectingCurves
                                                         }
                                                     case SegmentType.Arc:
                                                         {
-                                                            connectingPolyline.RemoveVertexAt(i);
                                                             continue;
                                                         }
                                                     default: continue;
@@ -417,8 +415,8 @@ namespace teltaVik.Utilities.ConnectingCurves
                                                 // The new arc or circle takes on the entity
                                                 // properties of the chain it replaces, and then the
                                                 // chain is erased.
-                                                EntityProperty.PropertyCopyTo(dbObj, car);
                                                 car.SetDatabaseDefaults();
+                                                EntityProperty.PropertyCopyTo(dbObj, car);
 
                                                 btr.AppendEntity(car);
                                                 acTrans.AddNewlyCreatedDBObject(car, true);

@@ -161,9 +161,9 @@ namespace teltaVik.Utilities.ConnectingCurves
                             }
                             else
                             {
-                                // After a join the chain's ends have moved, so the scan returns
-                                // near the start index to retest curves skipped earlier.
-                                i = outerStart + 1;
+                                // After a join the chain's ends have moved, so the scan restarts at
+                                // the first curve after the start to retest curves skipped earlier.
+                                i = outerStart;
                             }
                             CalcJoinAfter(ref startCurveInfo, ref curveInfo, ref resNewId);
 
@@ -184,7 +184,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                             }
                             else
                             {
-                                i = outerStart + 1;
+                                i = outerStart;
                             }
                             CalcJoinAfter(ref startCurveInfo, ref curveInfo, ref resNewId);
 
@@ -205,7 +205,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                             }
                             else
                             {
-                                i = outerStart + 1;
+                                i = outerStart;
                             }
                             CalcJoinAfter(ref startCurveInfo, ref curveInfo, ref resNewId);
 
@@ -235,7 +235,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                             }
                             else
                             {
-                                i = outerStart + 1;
+                                i = outerStart;
                             }
                             CalcJoinAfter(ref startCurveInfo, ref curveInfo, ref resNewId);
 

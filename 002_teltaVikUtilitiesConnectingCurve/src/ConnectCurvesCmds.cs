@@ -461,8 +461,8 @@ namespace teltaVik.Utilities.ConnectingCurves
 
                                             //円弧登録用オブジェクトを生成
                                             Autodesk.AutoCAD.DatabaseServices.Arc arc = new Autodesk.AutoCAD.DatabaseServices.Arc(cirPtCen, cirVecNor, cirArc3d.Radius, cirArc3d.StartAngle + angRef, cirArc3d.EndAngle + angRef);
-                                            EntityProperty.PropertyCopyTo(dbObj, arc);   //各種プロパティーコピー
                                             arc.SetDatabaseDefaults();
+                                            EntityProperty.PropertyCopyTo(dbObj, arc);   //各種プロパティーコピー
                                             btr.AppendEntity(arc);
                                             trans.AddNewlyCreatedDBObject(arc, true);
                                             // The geometry arc is only needed to derive the

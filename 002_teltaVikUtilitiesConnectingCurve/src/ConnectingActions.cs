@@ -183,9 +183,9 @@ namespace teltaVik.Utilities.ConnectingCurves
                                     continue;
                                 }
                                 // After a join the anchor has new ends that earlier curves may now
-                                // meet, so the scan resumes near the anchor. Curves already joined
-                                // are skipped by the _isJoined test.
-                                j = i + 1;
+                                // meet, so the scan restarts at the first curve after the anchor.
+                                // Curves already joined are skipped by the _isJoined test.
+                                j = i;
 
                                 CalcJoinAfter(ref firstInfo, ref curveInfo, ref resNewId);
 
@@ -207,7 +207,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                                 {
                                     continue;
                                 }
-                                j = i + 1;
+                                j = i;
 
                                 CalcJoinAfter(ref firstInfo, ref curveInfo, ref resNewId);
 
@@ -229,7 +229,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                                 {
                                     continue;
                                 }
-                                j = i + 1;
+                                j = i;
 
                                 CalcJoinAfter(ref firstInfo, ref curveInfo, ref resNewId);
 
@@ -260,7 +260,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                                 
                                 if (pCurv.DoJoin(ref resNewId) == true)
                                 {
-                                    j = i + 1;
+                                    j = i;
 
                                     CalcJoinAfter(ref firstInfo, ref curveInfo, ref resNewId);
 

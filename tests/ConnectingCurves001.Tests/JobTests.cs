@@ -26,11 +26,11 @@ namespace ConnectingCurves001.Tests
         }
 
         [Fact]
-        public void Ls2aReplacesAChainOfLinesByTheArcThroughItsEndsAndMiddle()
+        public void Ls2aReplacesAChainOfLinesByTheArcThroughItsEndsAndMiddleOnItsLayer()
         {
-            string[] left = Host.Run("LINE -4,3 0,5\nLINE 0,5 4,3\nLINE 10,0 20,0", "LS2A\nALL\n");
+            string[] left = Host.Run("LINE -4,3 0,5 layer=Roads color=1\nLINE 0,5 4,3 layer=Roads color=1\nLINE 10,0 20,0", "LS2A\nALL\n");
 
-            Assert.Equal(new[] { "LINE 10,0 20,0", "ARC 0,0 5 36.8699 143.1301" }, left);
+            Assert.Equal(new[] { "LINE 10,0 20,0", "ARC 0,0 5 36.8699 143.1301 layer=Roads color=1" }, left);
         }
 
         [Fact]

@@ -49,11 +49,11 @@ namespace ConnectingCurves002.Tests
         }
 
         [Fact]
-        public void Ls2aReplacesAChainOfLinesByTheArcThroughItsEndsAndNearestMiddle()
+        public void Ls2aReplacesAChainOfLinesByTheArcThroughItsEndsAndNearestMiddleOnItsLayer()
         {
-            string[] left = Host.Run("LINE -4,3 0,5\nLINE 0,5 4,3\nLINE 10,0 20,0", "LS2A\nALL\n");
+            string[] left = Host.Run("LINE -4,3 0,5 layer=Roads color=1\nLINE 0,5 4,3 layer=Roads color=1\nLINE 10,0 20,0", "LS2A\nALL\n");
 
-            Assert.Equal(new[] { "LINE 10,0 20,0", "ARC 0,-1 5.6569 45 135" }, left);
+            Assert.Equal(new[] { "LINE 10,0 20,0", "ARC 0,-1 5.6569 45 135 layer=Roads color=1" }, left);
         }
 
         [Fact]

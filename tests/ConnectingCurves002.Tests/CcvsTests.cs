@@ -1,0 +1,16 @@
+using Xunit;
+
+namespace ConnectingCurves002.Tests
+{
+    /// <summary>The rules CCVS joins by, run as the host runs the command.</summary>
+    public class CcvsTests
+    {
+        [Fact]
+        public void RetestsACurveSkippedBeforeAJoin()
+        {
+            string[] left = Host.Run("LINE 0,0 10,0\nLINE 20,0 30,0\nLINE 10,0 20,0", "CCVS\nALL\n0.5\nYes\n");
+
+            Assert.Equal(new[] { "PLINE 0,0 10,0 20,0 30,0" }, left);
+        }
+    }
+}
