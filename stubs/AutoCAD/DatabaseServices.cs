@@ -346,7 +346,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public class Vertex2d : DBObject
+    public class Vertex2d : Entity
     {
         Point3d _position;
         double _bulge, _startWidth, _endWidth;
@@ -357,7 +357,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double EndWidth { get { return _endWidth; } set { _endWidth = value; } }
     }
 
-    public class PolylineVertex3d : DBObject
+    public class PolylineVertex3d : Entity
     {
         Point3d _position;
 
