@@ -56,10 +56,11 @@ public static class Program
         string line;
         while ((line = Console.ReadLine()) != null)
         {
-            if (line.Trim().Length == 0) continue;
-            Console.Write("\nCommand: " + line.Trim());
+            string name = line.Trim();
+            if (name.Length == 0) continue;
+            Console.Write("\nCommand: " + name);
             MethodInfo method;
-            if (!commands.TryGetValue(line.Trim(), out method)) Console.Write("\nUnknown command \"" + line.Trim() + "\".");
+            if (!commands.TryGetValue(name, out method)) Console.Write("\nUnknown command \"" + name + "\".");
             else method.Invoke(method.IsStatic ? null : Activator.CreateInstance(method.DeclaringType), null);
         }
     }

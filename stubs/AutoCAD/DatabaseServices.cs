@@ -328,8 +328,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             Polyline2d pline2d = entity as Polyline2d;
             Polyline3d pline3d = entity as Polyline3d;
-            _vertices = pline2d != null ? pline2d.Vertices() : pline3d.Vertices();
-            _vertices = _vertices.Select(v => new Path.Vertex(new Point3d(v.Point.X, v.Point.Y, 0.0), v.Bulge, v.StartWidth, v.EndWidth)).ToList();
+            _vertices = (pline2d != null ? pline2d.Vertices() : pline3d.Vertices()).Select(v => new Path.Vertex(new Point3d(v.Point.X, v.Point.Y, 0.0), v.Bulge, v.StartWidth, v.EndWidth)).ToList();
             _closed = pline2d != null ? pline2d.Closed : pline3d.Closed;
             SetPropertiesFrom(entity);
         }

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ConnectingCurves002.Tests
 {
-    /// <summary>One test a command, each run as the host runs it.</summary>
+    /// <summary>One test a command, each run as the host runs it; BR2O's, the same in both versions, is in Br2oRuleTests.</summary>
     public class JobTests
     {
         static readonly string AppKey = HostApplicationServices.Current.UserRegistryProductRootKey + @"\Applications\teltaVik.Utilities.ConnectingCurves";
@@ -54,14 +54,6 @@ namespace ConnectingCurves002.Tests
             string[] left = Host.Run("LINE -4,3 0,5 layer=Roads color=1\nLINE 0,5 4,3 layer=Roads color=1\nLINE 10,0 20,0", "LS2A\nALL\n");
 
             Assert.Equal(new[] { "LINE 10,0 20,0", "ARC 0,-1 5.6569 45 135 layer=Roads color=1" }, left);
-        }
-
-        [Fact]
-        public void Br2oDrawsARedLineOverTheCapOfAUTurn()
-        {
-            string[] left = Host.Run("PLINE 50,0 150,0 150,10 50,10 50,20\nPLINE 0,30 10,30 10,40\nLINE 0,0 10,0", "BR2O\nALL\n");
-
-            Assert.Equal(new[] { "LINE 150,0 150,10 color=1" }, left.Skip(3));
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
@@ -9,6 +10,14 @@ namespace ConnectingCurves.Tests
 {
     public class Br2oRuleTests
     {
+        [Fact]
+        public void DrawsARedLineOverTheCapOfAUTurn()
+        {
+            string[] left = Host.Run("PLINE 50,0 150,0 150,10 50,10 50,20\nPLINE 0,30 10,30 10,40\nLINE 0,0 10,0", "BR2O\nALL\n");
+
+            Assert.Equal(new[] { "LINE 150,0 150,10 color=1" }, left.Skip(3));
+        }
+
         [Fact]
         public void ASelectionWithoutLightweightPolylinesPrintsAnErrorAndChangesNothing()
         {
