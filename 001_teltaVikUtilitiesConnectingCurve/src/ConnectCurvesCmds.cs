@@ -182,7 +182,8 @@ namespace teltaVik.Utilities.ConnectingCurves
                                                 acTrans.AddNewlyCreatedDBObject(connectingPolyline, true);
                                             }
                                         }
-                                        catch { }
+                                        // A failure here rolls back the whole command, like any other.
+                                        catch { throw; }
                                     }
                                }
                             }

@@ -16,9 +16,10 @@ namespace teltaVik.Utilities.ConnectingCurves
     {
         public void Initialize()
         {
-            // MdiActiveDocument is null if no drawing is open during loading, and in that case the
-            // WriteMessage calls throw.
+            // MdiActiveDocument is null if no drawing is open during loading, and in that case there
+            // is no command line to print the banner on.
             Document acDoc = Application.DocumentManager.MdiActiveDocument;
+            if (acDoc == null) return;
 
             acDoc.Editor.WriteMessage("\nConnectCurves application for AutoCAD(LT) 2010~2018,");
             acDoc.Editor.WriteMessage("\nVersion : 1.0.0.3 (Beta version)");

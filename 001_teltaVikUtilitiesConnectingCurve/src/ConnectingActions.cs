@@ -156,7 +156,8 @@ namespace teltaVik.Utilities.ConnectingCurves
 
                             if ( !JoinCurve.DoJoin(ref resNewId) )
                             {
-                                // The curve stays unjoined and the scan moves on.
+                                // The curve is turned back, stays unjoined and the scan moves on.
+                                if (!isReverse) curve.ReverseCurve();
                                 continue;
                             }
                             else
@@ -231,6 +232,7 @@ namespace teltaVik.Utilities.ConnectingCurves
 
                             if (!JoinCurve.DoJoin(ref resNewId))
                             {
+                                if (!isReverse) curve.ReverseCurve();
                                 continue;
                             }
                             else

@@ -1,3 +1,5 @@
+using Autodesk.AutoCAD.ApplicationServices;
+using teltaVik.Utilities.ConnectingCurves;
 using Xunit;
 
 namespace ConnectingCurves001.Tests
@@ -12,6 +14,10 @@ namespace ConnectingCurves001.Tests
 
             Assert.Contains("\nConnectCurves application for AutoCAD(LT) 2010~2018,", Host.Output);
             Assert.Contains("\n\nSuccess Loaded...^^;", Host.Output);
+
+            // Loaded with no drawing open, it does not fail.
+            Application.DocumentManager.MdiActiveDocument = null;
+            new ConnectCurvesMain().Initialize();
         }
 
         [Fact]
