@@ -180,7 +180,8 @@ namespace teltaVik.Utilities.ConnectingCurves
                                             }
 
                                             // Removes the vertex that starts each coincident
-                                            // segment and each line segment of 1e-07 or less. Arc
+                                            // segment and each line segment of 1e-07 or less, then
+                                            // tests the vertex that moved into its place. Arc
                                             // segments are kept as they are.
                                             for (int i = 0; i < plObj.NumberOfVertices; i++)
                                             {
@@ -192,10 +193,10 @@ namespace teltaVik.Utilities.ConnectingCurves
                                                     case SegmentType.Line:
                                                         ACGE.LineSegment3d line = plObj.GetLineSegmentAt(i);
                                                         if (line.Length > 1e-07) continue;
-                                                        plObj.RemoveVertexAt(i);
+                                                        plObj.RemoveVertexAt(i--);
                                                         break;
                                                     case SegmentType.Coincident:
-                                                        plObj.RemoveVertexAt(i);
+                                                        plObj.RemoveVertexAt(i--);
                                                         break;
                                                 }
                                             }
@@ -402,10 +403,10 @@ namespace teltaVik.Utilities.ConnectingCurves
                                                 case SegmentType.Line:
                                                     ACGE.LineSegment3d line = plObj.GetLineSegmentAt(i);
                                                     if (line.Length > 1e-07) continue;
-                                                    plObj.RemoveVertexAt(i);
+                                                    plObj.RemoveVertexAt(i--);
                                                     break;
                                                 case SegmentType.Coincident:
-                                                    plObj.RemoveVertexAt(i);
+                                                    plObj.RemoveVertexAt(i--);
                                                     break;
                                             }
                                         }

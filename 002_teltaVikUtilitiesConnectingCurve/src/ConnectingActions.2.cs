@@ -43,7 +43,7 @@ namespace teltaVik.Utilities.ConnectingCurves
         /// <returns>つなげられる。</returns>
         private bool HactCurve(ref ACDB.Curve cvS, SimpleCurveInfo si1, ref SimpleCurveInfo si2, ref double limits)
         {
-            int cntFind = _list.Count * 2;      //見つからなかったので末端までたどった
+            int cntFind = 0;      //見つかった数
             for (int i = 0; i < _values.Count; i++)
             {
                 SimpleCurveInfo dt = _values[i];
@@ -56,7 +56,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                 //=====================================================================================================
                 //--- 終点と始点の結合判定
                 //=====================================================================================================
-                if (null == si2._objectId || ACGE.Tolerance.Global.EqualPoint == si1._length)
+                if (null == si2 || ACGE.Tolerance.Global.EqualPoint == si1._length)
                 {
                     //(A1)始点 - (A2)終点の組み合わせ
                     if (cvS.StartPoint.IsEqualTo(cvE.EndPoint, new ACGE.Tolerance(limits, limits)))
@@ -71,7 +71,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                     }
 
                     //(A3)終点 - (A4)始点の組み合わせ
-                    if (cvS.EndPoint.IsEqualTo(cvE.StartPoint, new ACGE.Tolerance(limits, limits)))
+                    else if (cvS.EndPoint.IsEqualTo(cvE.StartPoint, new ACGE.Tolerance(limits, limits)))
                     {
                         _list.Add(dt._objectId);
                         si2 = dt;
@@ -84,34 +84,30 @@ namespace teltaVik.Utilities.ConnectingCurves
                     //(B1)始点1 - (A)始点3の組み合わせ
                     if (cvS.StartPoint.IsEqualTo(cvE.StartPoint, new ACGE.Tolerance(limits, limits)))
                     {
-                        _list.Insert(0, dt._objectId);
                         AnotherPointChecker(ref si2, ref si1, ref dt, ref cvE, ref isFind);
                     }
 
                     //(B2)始点1 - (B)終点3の組み合わせ
                     if (cvS.StartPoint.IsEqualTo(cvE.EndPoint, new ACGE.Tolerance(limits, limits)))
                     {
-                        _list.Insert(0, dt._objectId);
                         AnotherPointChecker(ref si2, ref si1, ref dt, ref cvE, ref isFind);
                     }
 
                     //(B3)終点1 - (B)終点3の組み合わせ
                     if (cvS.EndPoint.IsEqualTo(cvE.EndPoint, new ACGE.Tolerance(limits, limits)))
                     {
-                        _list.Add(dt._objectId);
                         AnotherPointChecker(ref si2, ref si1, ref dt, ref cvE, ref isFind);
                     }
 
                     //(B4)終点1 - (B)始点3の組み合わせ
                     if (cvS.EndPoint.IsEqualTo(cvE.StartPoint, new ACGE.Tolerance(limits, limits)))
                     {
-                        _list.Add(dt._objectId);
                         AnotherPointChecker(ref si2, ref si1, ref dt, ref cvE, ref isFind);
                     }
                 }
 
-                //--- 今回の比較で見つからない場合
-                if (!isFind) cntFind--;
+                //--- 今回の比較で見つかった場合
+                if (isFind) cntFind++;
             }
 
             //--- 各末端に対して見つからなかった場合
@@ -144,6 +140,7 @@ namespace teltaVik.Utilities.ConnectingCurves
         /// <param name="isFind">結合ができるかどうかの判定のフラグ。</param>
         private void AnotherPointChecker(ref SimpleCurveInfo si2, ref SimpleCurveInfo si1, ref SimpleCurveInfo dt, ref ACDB.Curve cvE, ref bool isFind)
         {
+            dt._isJoined = true;
             //「終点」と「始点」でこの関数が呼ばれるが連番が逆たどりになるのを防ぐために始点で考察する
             if (cvE.StartPoint.DistanceTo(si2._startPoint) >= cvE.EndPoint.DistanceTo(si2._startPoint))
             {
@@ -193,7 +190,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                 if (withValue._startPoint.IsEqualTo(curve.EndPoint, new ACGE.Tolerance(limits, limits)))    //始点 に 終点が近い場合
                 {
                     _list.Insert(0, data._objectId);
-                    withValue._endPoint = curve.StartPoint;
+                    withValue._startPoint = curve.StartPoint;
                     isConnected = true;
                 }
                 else if (withValue._endPoint.IsEqualTo(curve.StartPoint, new ACGE.Tolerance(limits, limits)))  //終点 に 始点が近い場合
@@ -207,6 +204,7 @@ namespace teltaVik.Utilities.ConnectingCurves
 
                 if (isConnected)
                 {
+                    data._isJoined = true;
                     _values[i] = data;	//注意
                     // _i counts consecutive misses and restarts at zero after every attachment.
                     _i = 0;

@@ -180,6 +180,8 @@ namespace teltaVik.Utilities.ConnectingCurves
                                     (_transaction, firstInfo._objectId, curveInfo._objectId, isArcReverse, false);
                                 if (pCurv.DoJoin(ref resNewId) == false)
                                 {
+                                    // Unjoined, the curve is turned back as it was.
+                                    if (!isArcReverse) pCurve.ReverseCurve();
                                     continue;
                                 }
                                 // After a join the anchor has new ends that earlier curves may now
@@ -269,6 +271,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                                         break;
                                     }
                                 }
+                                else if (!isArcReverse) pCurve.ReverseCurve();
                             }
                         }
                     }

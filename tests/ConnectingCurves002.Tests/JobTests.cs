@@ -1,5 +1,6 @@
 using System.Linq;
 
+using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Microsoft.Win32;
 using teltaVik.Utilities.ConnectingCurves;
@@ -28,6 +29,12 @@ namespace ConnectingCurves002.Tests
                 Assert.Equal(1, app.GetValue("MANAGED"));
                 Assert.Equal(new[] { "BR2O", "CCVS", "LS2A", "REMCCVS" }, app.OpenSubKey("Commands").GetValueNames().OrderBy(n => n));
             }
+
+            // Loaded with no drawing open, it still registers.
+            Registry.CurrentUser.DeleteSubKeyTree(AppKey, false);
+            Application.DocumentManager.MdiActiveDocument = null;
+            new ConnectCurvesMain().Initialize();
+            Assert.NotNull(Registry.CurrentUser.OpenSubKey(AppKey));
         }
 
         [Fact]
@@ -46,6 +53,10 @@ namespace ConnectingCurves002.Tests
 
             Assert.Equal(new[] { "CIRCLE 50,50 5", "PLINE 0,0 10,0 10.3,0 20,0 30,0" }, left);
             Assert.Contains("\nThere are 3 connecting objects. Do you want to delete ? (Y/N)", Host.Output);
+
+            // Each of several vertices in one spot is dropped, not every other one.
+            left = Host.Run("LINE 0,0 10,0\nPLINE2D 10,0 10,0 20,0", "CCVS\nALL\n0.5\nYes\n");
+            Assert.Equal(new[] { "PLINE 0,0 10,0 20,0" }, left);
         }
 
         [Fact]
