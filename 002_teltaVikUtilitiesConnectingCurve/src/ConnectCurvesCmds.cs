@@ -146,7 +146,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                                     if (null != (dbObj = trans.GetObject(objId, OpenMode.ForWrite)))
                                     {
                                         Polyline plObj = null;
-                                        bool isPoly3d = false;
+                                        bool isTransform = false;
                                         // Any failure for one entry is swallowed so the remaining
                                         // entries still get processed. This includes plObj staying
                                         // null for a Line or Arc.
@@ -169,14 +169,14 @@ namespace teltaVik.Utilities.ConnectingCurves
                                                 // ObjectId, and the converted copy is a new entity
                                                 // not yet in the database.
                                                 plObj.ConvertFrom(pl2dObj, false);
-                                                isPoly3d = true;
+                                                isTransform = true;
                                             }
                                             else if (dbObj is ACDB.Polyline3d)
                                             {
                                                 Polyline3d pl3dObj = dbObj as Polyline3d;
                                                 plObj = new Polyline();
                                                 plObj.ConvertFrom(pl3dObj, false);
-                                                isPoly3d = true;
+                                                isTransform = true;
                                             }
 
                                             // Removes the vertex that starts each coincident
@@ -205,7 +205,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                                             // cleanup happened on a detached copy. A lightweight
                                             // Polyline was edited in place through its ForWrite
                                             // open.
-                                            if (isPoly3d)
+                                            if (isTransform)
                                             {
                                                 //Polyline3dはBulgeが変更できず、円弧に直した結果が変になっているので対応
                                                 dbObj.Erase(true);

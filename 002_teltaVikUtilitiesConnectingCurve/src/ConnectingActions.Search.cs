@@ -41,7 +41,7 @@ namespace teltaVik.Utilities.ConnectingCurves
         /// <param name="si1">1つめのラインに関するライン情報データ。</param>
         /// <param name="si2">1つめのラインのもう一つの端点であるラインに関するライン情報データ。</param>
         /// <returns>つなげられる。</returns>
-        private bool HactCurve(ref ACDB.Curve cvS, SimpleCurveInfo si1, ref SimpleCurveInfo si2, ref double limits)
+        private bool AttachCurve(ref ACDB.Curve cvS, SimpleCurveInfo si1, ref SimpleCurveInfo si2, ref double limits)
         {
             int cntFind = 0;      //見つかった数
             for (int i = 0; i < _values.Count; i++)
@@ -125,7 +125,7 @@ namespace teltaVik.Utilities.ConnectingCurves
         /// <summary>
         /// 再帰で呼ばれる探索の制御用データ。
         /// </summary>
-        int _i = 0;
+        int _missCount = 0;
         /// <summary>
         /// _hashTableの添え字。
         /// </summary>
@@ -206,17 +206,18 @@ namespace teltaVik.Utilities.ConnectingCurves
                 {
                     data._isJoined = true;
                     _values[i] = data;	//注意
-                    // _i counts consecutive misses and restarts at zero after every attachment.
-                    _i = 0;
+                    // _missCount counts consecutive misses and restarts at zero after every
+                    // attachment.
+                    _missCount = 0;
                     // Each attached curve adds one recursion level, so stack depth grows with
                     // chain length.
                     FindCurves(ref withValue, ref limits); //再起呼出し
                 }
                 else
                 {
-                    _i++;
+                    _missCount++;
                     // This level gives up once misses reach the number of curves in the list.
-                    if (_i >= _values.Count)
+                    if (_missCount >= _values.Count)
                     {
                         return;
                     }

@@ -131,7 +131,7 @@ namespace teltaVik.Utilities.ConnectingCurves
         public bool Run()
         {
             bool    bRet        = true;
-            bool    isRevStart  = false;
+            bool    isFirstFound = false;
             int     i           = 0;    //위치저장소.
 
             SimpleCurveInfo firstInfo   = null;
@@ -145,10 +145,10 @@ namespace teltaVik.Utilities.ConnectingCurves
 
                 if (!_curveInfos[j]._isJoined)
                 {
-                    if (!isRevStart)
+                    if (!isFirstFound)
                     {
                         firstInfo   = _curveInfos[j];
-                        isRevStart  = true;
+                        isFirstFound = true;
                         i = j;
                     }
                     else
@@ -176,9 +176,9 @@ namespace teltaVik.Utilities.ConnectingCurves
                                     isArcReverse = true;
                                 }
                                 
-                                JoinCurves pCurv = new JoinCurves
+                                JoinCurves pJoin = new JoinCurves
                                     (_transaction, firstInfo._objectId, curveInfo._objectId, isArcReverse, false);
-                                if (pCurv.DoJoin(ref resNewId) == false)
+                                if (pJoin.DoJoin(ref resNewId) == false)
                                 {
                                     // Unjoined, the curve is turned back as it was.
                                     if (!isArcReverse) pCurve.ReverseCurve();
@@ -202,10 +202,10 @@ namespace teltaVik.Utilities.ConnectingCurves
                             // Curve end meets anchor start: the curve goes in front as it is.
                             if (firstInfo._startPoint.DistanceTo(curveInfo._endPoint) <= _limitsLength)
                             {
-                                JoinCurves pCurv = new JoinCurves(
+                                JoinCurves pJoin = new JoinCurves(
                                     _transaction, firstInfo._objectId, curveInfo._objectId, false, false);
                                 
-                                if (pCurv.DoJoin(ref resNewId) == false)
+                                if (pJoin.DoJoin(ref resNewId) == false)
                                 {
                                     continue;
                                 }
@@ -224,10 +224,10 @@ namespace teltaVik.Utilities.ConnectingCurves
                             // Anchor end meets curve start: the curve goes after as it is.
                             if (firstInfo._endPoint.DistanceTo(curveInfo._startPoint) <= _limitsLength)
                             {
-                                JoinCurves pCurv = new JoinCurves(
+                                JoinCurves pJoin = new JoinCurves(
                                     _transaction, firstInfo._objectId, curveInfo._objectId, false, true);
 
-                                if (pCurv.DoJoin(ref resNewId) == false)
+                                if (pJoin.DoJoin(ref resNewId) == false)
                                 {
                                     continue;
                                 }
@@ -257,10 +257,10 @@ namespace teltaVik.Utilities.ConnectingCurves
                                     isArcReverse = true;
                                 }
                                 
-                                JoinCurves pCurv = new JoinCurves
+                                JoinCurves pJoin = new JoinCurves
                                     (_transaction, firstInfo._objectId, curveInfo._objectId, isArcReverse, true);
                                 
-                                if (pCurv.DoJoin(ref resNewId) == true)
+                                if (pJoin.DoJoin(ref resNewId) == true)
                                 {
                                     j = i;
 

@@ -394,13 +394,13 @@ namespace teltaVik.Utilities.ConnectingCurves
                 double param    = (pCurve.EndParam + pCurve.StartParam) / 2.0;
                 Point3d thirdPt = pCurve.GetPointAtParameter(param);
 
-                double line         = midPt.DistanceTo(thirdPt);
+                double height       = midPt.DistanceTo(thirdPt);
                 double chord        = firstPt.DistanceTo(secondPt);
                 // Bulge is twice the sagitta over the chord. Example: a half circle of radius 1
                 // from (1,0) to (-1,0) has chord 2 and sagitta 1, so bulge = 2*1/2 = 1. A zero
                 // chord gives 0 instead of a division by zero.
                 double bulge        = (chord == 0.0) ?
-                    0.0 : line * 2 / chord;
+                    0.0 : height * 2 / chord;
 
                 // The computed value is never negative, which fits an arc drawn counterclockwise.
                 // Read the other way, the sign flips.
