@@ -343,28 +343,28 @@ namespace teltaVik.Utilities.ConnectingCurves
             }
             else if (curve is Arc)
             {
-                Arc line = (Arc)curve;
+                Arc arc = (Arc)curve;
 
-                double thickness = line.Thickness;
+                double thickness = arc.Thickness;
 
                 // Swapping the ends here is what reverses an Arc, since ReverseCurve is never
                 // called on arcs.
-                Point3d startPoint = (isArcReverse) ? ( (Curve)line ).EndPoint : ( (Curve)line ).StartPoint;
-                Point3d endPoint = (isArcReverse) ? ((Curve)line).StartPoint : ((Curve)line).EndPoint;
+                Point3d startPoint = (isArcReverse) ? ( (Curve)arc ).EndPoint : ( (Curve)arc ).StartPoint;
+                Point3d endPoint = (isArcReverse) ? ((Curve)arc).StartPoint : ((Curve)arc).EndPoint;
 
                 //求弦的中點
                 var MidPoint = new Point3d((endPoint.X + startPoint.X) / 2, (endPoint.Y + startPoint.Y) / 2, startPoint.Z);
                 //求弧線中點的角度
-                double utilsElement = (line.EndParam + line.StartParam) / 2;
+                double midParam = (arc.EndParam + arc.StartParam) / 2;
                 //求弧線中點
-                Point3d TruePoint = line.GetPointAtParameter(utilsElement);
+                Point3d TruePoint = arc.GetPointAtParameter(midParam);
 
                 // Bulge is twice the sagitta over the chord. Example: a half circle of radius 1
                 // has sagitta 1 and chord 2, giving bulge 1. A zero chord gives 0 to avoid
                 // dividing by zero.
-                var heightSq = MidPoint.DistanceTo(TruePoint);
-                var lengthSq = startPoint.DistanceTo(endPoint);
-                double bulge = lengthSq == 0.0 ? 0.0 : heightSq * 2 / lengthSq;
+                var height = MidPoint.DistanceTo(TruePoint);
+                var chord = startPoint.DistanceTo(endPoint);
+                double bulge = chord == 0.0 ? 0.0 : height * 2 / chord;
                 // The computed value has no sign. An Arc runs counterclockwise, so an arc read
                 // reversed needs a negative, clockwise bulge.
                 if (isArcReverse)
@@ -386,22 +386,22 @@ namespace teltaVik.Utilities.ConnectingCurves
             }
             else if (curve is Polyline)
             {
-                Polyline line = (Polyline)curve;
+                Polyline pline = (Polyline)curve;
 
                 // One segment per vertex, starting at that vertex. An open polyline's last vertex
                 // reports Point and becomes kEnd. Coincident and Empty segments fall to default
                 // and are dropped.
-                for (int i = 0; i < line.NumberOfVertices; ++i)
+                for (int i = 0; i < pline.NumberOfVertices; ++i)
                 {
-                    double startWidth = line.GetStartWidthAt(i);
-                    double endWidth = line.GetEndWidthAt(i);
+                    double startWidth = pline.GetStartWidthAt(i);
+                    double endWidth = pline.GetEndWidthAt(i);
 
-                    SegmentType sgType = line.GetSegmentType(i);
+                    SegmentType sgType = pline.GetSegmentType(i);
                     switch (sgType)
                     {
                         case SegmentType.Line:
                             {
-                                LineSegment3d lGeometry = line.GetLineSegmentAt(i);
+                                LineSegment3d lGeometry = pline.GetLineSegmentAt(i);
 
                                 Segment StartSegment = new Segment();
                                 StartSegment._segmentType = MySegmentType.kLine;
@@ -415,9 +415,9 @@ namespace teltaVik.Utilities.ConnectingCurves
                             break;
                         case SegmentType.Arc:
                             {
-                                CircularArc3d geometry = (CircularArc3d)line.GetArcSegmentAt(i);
+                                CircularArc3d geometry = (CircularArc3d)pline.GetArcSegmentAt(i);
 
-                                double bulge = line.GetBulgeAt(i);
+                                double bulge = pline.GetBulgeAt(i);
 
                                 Segment StartSegment = new Segment();
                                 StartSegment._segmentType = MySegmentType.kArc;
@@ -431,7 +431,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                             break;
                         case SegmentType.Point:
                             {
-                                Point3d point = line.GetPoint3dAt(i);
+                                Point3d point = pline.GetPoint3dAt(i);
 
                                 Segment EndSegment = new Segment();
                                 EndSegment._segmentType = MySegmentType.kEnd;
