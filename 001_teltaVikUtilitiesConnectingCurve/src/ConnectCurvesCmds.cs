@@ -43,10 +43,9 @@ namespace teltaVik.Utilities.ConnectingCurves
                     }
                     else
                     {
-                        ObjectId[] selSetNull = {};
                         // Clears the pickfirst set once it has been taken, so it does not stay
                         // highlighted after the command.
-                        acEditor.SetImpliedSelection(selSetNull);
+                        acEditor.SetImpliedSelection(new ObjectId[0]);
                     }
                                         
                     if (selSet.Status == PromptStatus.OK)
@@ -55,7 +54,7 @@ namespace teltaVik.Utilities.ConnectingCurves
 
                         foreach (ObjectId objId in objIds)
                         {
-                            DBObject dbObj = (DBObject)acTrans.GetObject(objId, OpenMode.ForRead);
+                            DBObject dbObj = acTrans.GetObject(objId, OpenMode.ForRead);
 
                             if (dbObj is Line || dbObj is Arc || dbObj is Polyline || dbObj is Polyline2d || dbObj is Polyline3d)
                             {
@@ -120,7 +119,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                                     DBObject dbObj = null;
 
                                     // Passing false means erased objects are not opened.
-                                    if (null != (dbObj = (DBObject)acTrans.GetObject((ObjectId)connectEnum.Value, OpenMode.ForWrite, false)))
+                                    if (null != (dbObj = acTrans.GetObject((ObjectId)connectEnum.Value, OpenMode.ForWrite, false)))
                                     {
                                         Polyline connectingPolyline = null;
                                         bool isTransform = false;
@@ -208,7 +207,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                                     for (int i = 0; i < _removeCurves.Count; i++)
                                     {
                                         DBObject dbObj = null;
-                                        if (null != (dbObj = (DBObject)acTrans.GetObject((ObjectId)_removeCurves[i], OpenMode.ForWrite, false))) dbObj.Erase();
+                                        if (null != (dbObj = acTrans.GetObject(_removeCurves[i], OpenMode.ForWrite, false))) dbObj.Erase();
                                     }
                                 }
                             }
@@ -260,8 +259,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                     }
                     else
                     {
-                        ObjectId[] selSetNull = { };
-                        acEditor.SetImpliedSelection(selSetNull);
+                        acEditor.SetImpliedSelection(new ObjectId[0]);
                     }
 
                     if (selSet.Status == PromptStatus.OK)
@@ -270,7 +268,7 @@ namespace teltaVik.Utilities.ConnectingCurves
 
                         foreach (ObjectId objId in objIds)
                         {
-                            DBObject dbObj = (DBObject)acTrans.GetObject(objId, OpenMode.ForRead);
+                            DBObject dbObj = acTrans.GetObject(objId, OpenMode.ForRead);
 
                             if (dbObj is Line)
                             {
@@ -319,7 +317,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                                 while (connectEnum.MoveNext())
                                 {
                                     DBObject dbObj = null;
-                                    if (null != (dbObj = (DBObject)acTrans.GetObject((ObjectId)connectEnum.Value, OpenMode.ForWrite, false)))
+                                    if (null != (dbObj = acTrans.GetObject((ObjectId)connectEnum.Value, OpenMode.ForWrite, false)))
                                     {
                                         Polyline connectingPolyline = null;
 
@@ -397,8 +395,6 @@ namespace teltaVik.Utilities.ConnectingCurves
                                                     else { _ac3d = new CircularArc3d(_startpt, _middlept, _endpt); }//CounterClockwise
 
                                                     Point3d center = _ac3d.Center;
-                                                    double startangle = _ac3d.StartAngle;
-                                                    double totalangle = Math.Abs(_ac3d.EndAngle - startangle);
                                                     Vector3d norVec = _ac3d.Normal;
                                                     Vector3d refVec = _ac3d.ReferenceVector;
                                                     Plane basePlane = new Plane(center, norVec);
@@ -438,7 +434,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                                     for (int i = 0; i < _removeCurves.Count; i++)
                                     {
                                         DBObject dbObj = null;
-                                        if (null != (dbObj = (DBObject)acTrans.GetObject((ObjectId)_removeCurves[i], OpenMode.ForWrite, false))) dbObj.Erase();
+                                        if (null != (dbObj = acTrans.GetObject(_removeCurves[i], OpenMode.ForWrite, false))) dbObj.Erase();
                                     }
                                 }
                             }
@@ -484,8 +480,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                     }
                     else
                     {
-                        ObjectId[] selSetNull = { };
-                        acEditor.SetImpliedSelection(selSetNull);
+                        acEditor.SetImpliedSelection(new ObjectId[0]);
                     }
 
                     if (selSet.Status == PromptStatus.OK)
@@ -507,7 +502,7 @@ namespace teltaVik.Utilities.ConnectingCurves
 
                         foreach (ObjectId objId in objIds)
                         {
-                            DBObject dbObj = (DBObject)acTrans.GetObject(objId, OpenMode.ForRead);
+                            DBObject dbObj = acTrans.GetObject(objId, OpenMode.ForRead);
 
                             if (dbObj is Polyline)
                             {
@@ -541,7 +536,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                         foreach (ObjectId objId in objIds)
                         {
                             List<LineSegment3d> tempSegments = new List<LineSegment3d>();
-                            DBObject dbObj = (DBObject)acTrans.GetObject(objId, OpenMode.ForRead);
+                            DBObject dbObj = acTrans.GetObject(objId, OpenMode.ForRead);
 
                             if (dbObj is Polyline)
                             {
@@ -572,7 +567,6 @@ namespace teltaVik.Utilities.ConnectingCurves
                                     LineSegment3d post = tempSegments[(i + 2) % tempSegments.Count];
 
                                     Vector3d prevVec = prev.Direction;
-                                    Vector3d targVec = targ.Direction;
                                     Vector3d postVec = post.Direction;
 
                                     // Marks segment targ when its neighbours point in nearly

@@ -113,8 +113,6 @@ namespace teltaVik.Utilities.ConnectingCurves
         /// </summary>
         public bool Run()
         {
-            bool ret = true;
-
             bool flag = false;
             int outerStart = 0;
             SimpleCurveInfo startCurveInfo = null;
@@ -255,7 +253,7 @@ namespace teltaVik.Utilities.ConnectingCurves
             {
                 startCurveInfo._isJoined = true;
             }
-            return ret;
+            return true;
         }
     }
 }

@@ -54,7 +54,6 @@ namespace teltaVik.Utilities.ConnectingCurves
         private void AppendVertex(ref Polyline pline, ObjectId OwnerId, ref List<Segment> segments, bool isTailJoin)
         {
             int pos = 0;
-            ObjectId Owner = ObjectId.Null;
 
             int numberOfVertices = pline.NumberOfVertices;
 
@@ -116,8 +115,6 @@ namespace teltaVik.Utilities.ConnectingCurves
             // one after the vertex just added, keeping the slave's order.
             ObjectId Owner = ObjectId.Null;
 
-            IEnumerator vertEnumerator = pline.GetEnumerator();
-
             foreach (var seg in segments)
             {
                 Vertex2d vert = new Vertex2d();
@@ -176,8 +173,6 @@ namespace teltaVik.Utilities.ConnectingCurves
         {
             ObjectId Owner = ObjectId.Null;
 
-            IEnumerator vertEnumerator = pline.GetEnumerator();
-
             foreach (var seg in segments)
             {
                 // Only the position is copied; a 3D polyline vertex has no bulge or width.
@@ -231,7 +226,6 @@ namespace teltaVik.Utilities.ConnectingCurves
         //append slaveId to masterId
         public bool DoJoin(ref ObjectId resNewId)
         {
-            bool ret = true;
             // Stays Null when the master is changed in place or nothing is joined. Only a Line or
             // Arc master yields a new id.
             resNewId = ObjectId.Null;
@@ -313,7 +307,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                 pline.DowngradeOpen();
             }
             // Other master types fall through unchanged and still return true.
-            return ret;
+            return true;
         }
 
         /// <summary>
@@ -327,8 +321,6 @@ namespace teltaVik.Utilities.ConnectingCurves
             Curve curve = _transaction.GetObject(objectId, OpenMode.ForRead) as Curve;
             if ( curve is Line )
             {
-                double thickness = ((Line)curve).Thickness;
-
                 Segment StartSegment = new Segment();
                 StartSegment._segmentType = MySegmentType.kLine;
                 StartSegment._point = curve.StartPoint;
@@ -345,12 +337,10 @@ namespace teltaVik.Utilities.ConnectingCurves
             {
                 Arc arc = (Arc)curve;
 
-                double thickness = arc.Thickness;
-
                 // Swapping the ends here is what reverses an Arc, since ReverseCurve is never
                 // called on arcs.
-                Point3d startPoint = (isArcReverse) ? ( (Curve)arc ).EndPoint : ( (Curve)arc ).StartPoint;
-                Point3d endPoint = (isArcReverse) ? ((Curve)arc).StartPoint : ((Curve)arc).EndPoint;
+                Point3d startPoint = (isArcReverse) ? arc.EndPoint : arc.StartPoint;
+                Point3d endPoint = (isArcReverse) ? arc.StartPoint : arc.EndPoint;
 
                 //求弦的中點
                 var MidPoint = new Point3d((endPoint.X + startPoint.X) / 2, (endPoint.Y + startPoint.Y) / 2, startPoint.Z);
@@ -415,7 +405,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                             break;
                         case SegmentType.Arc:
                             {
-                                CircularArc3d geometry = (CircularArc3d)pline.GetArcSegmentAt(i);
+                                CircularArc3d geometry = pline.GetArcSegmentAt(i);
 
                                 double bulge = pline.GetBulgeAt(i);
 

@@ -624,7 +624,6 @@ namespace teltaVik.Utilities.ConnectingCurves
                                     ACGE.LineSegment3d lnSe2 = lines[(i + 1) % lines.Count];
                                     ACGE.LineSegment3d lnSe3 = lines[(i + 2) % lines.Count];
                                     ACGE.Vector3d lnVc1 = lnSe1.Direction;
-                                    ACGE.Vector3d lnVc2 = lnSe2.Direction;
                                     ACGE.Vector3d lnVc3 = lnSe3.Direction;
                                     // Compares segment i with segment i+2. A cosine below -0.7
                                     // means they point more than about 134° apart, so segment i+1
@@ -655,11 +654,11 @@ namespace teltaVik.Utilities.ConnectingCurves
                         for (int i = 0; i < values.Count; i++)
                         {
                             ACGE.LineSegment3d lnSeg = values[i];
-                            using (System.IDisposable ln = new ACDB.Line(lnSeg.StartPoint, lnSeg.EndPoint))
+                            using (ACDB.Line ln = new ACDB.Line(lnSeg.StartPoint, lnSeg.EndPoint))
                             {
-                                ((ACDB.Line)ln).ColorIndex = 1;     //一応赤色にしておこう
-                                btr.AppendEntity((ACDB.Entity)ln);
-                                trans.AddNewlyCreatedDBObject((ACDB.Entity)ln, true);
+                                ln.ColorIndex = 1;     //一応赤色にしておこう
+                                btr.AppendEntity(ln);
+                                trans.AddNewlyCreatedDBObject(ln, true);
                             }
                         }
                     }

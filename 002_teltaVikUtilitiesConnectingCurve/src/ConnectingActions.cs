@@ -130,7 +130,6 @@ namespace teltaVik.Utilities.ConnectingCurves
         /// </summary>
         public bool Run()
         {
-            bool    bRet        = true;
             bool    isFirstFound = false;
             int     i           = 0;    //위치저장소.
 
@@ -282,7 +281,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                 firstInfo._isJoined = true;
             }
 
-            return bRet;
+            return true;
         }
     }
 }

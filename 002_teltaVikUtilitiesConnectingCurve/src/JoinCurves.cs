@@ -83,13 +83,12 @@ namespace teltaVik.Utilities.ConnectingCurves
             // 3-vertex master and 2 slave segments give slave indices 0 and 1 with the master
             // moved to 2–4 at the head, or indices 3 and 4 at the tail.
             int         head        = 0;
-            ObjectId    slaveVertex = ObjectId.Null;
 
             int tail = pline.NumberOfVertices;
 
             foreach (Segment seg in segments)
             {
-                Point2d pt = new Point2d(seg._point[0], seg._point[1]);
+                Point2d pt = new Point2d(seg._point.X, seg._point.Y);
 
                 // All three kinds are placed the same way; the kind only mattered when GetSegments
                 // chose the bulge.
@@ -146,7 +145,6 @@ namespace teltaVik.Utilities.ConnectingCurves
             // the first vertex, then the vertex inserted just before it.
             ObjectId slaveVertex = ObjectId.Null;
 
-            ObjectIdCollection vertices = pline.GetEnumerator() as ObjectIdCollection;
             foreach (Segment seg in segments)
             {
                 Vertex2d pVertex = new Vertex2d();
@@ -212,7 +210,6 @@ namespace teltaVik.Utilities.ConnectingCurves
         {
             ObjectId slaveVertex = ObjectId.Null;
 
-            ObjectIdCollection vertices = pline.GetEnumerator() as ObjectIdCollection;
             foreach (Segment seg in segments)
             {
                 // A 3D polyline vertex carries only a position, so the bulge and widths of the
@@ -361,9 +358,6 @@ namespace teltaVik.Utilities.ConnectingCurves
 
             if (pCurve is Line)
             {
-                Line pLine = (Line)pCurve;
-                double thickness = pLine.Thickness;
-
                 // A line gives two entries: its start as a straight stretch and its end as the
                 // closing vertex. Widths stay 0.
                 Segment segment = new Segment();
@@ -380,14 +374,11 @@ namespace teltaVik.Utilities.ConnectingCurves
             }
             else if (pCurve is Arc)
             {
-                Arc pArc = (Arc)pCurve;
-                double thickness = pArc.Thickness;
-
                 // For a reversed arc the ends are swapped, so the run goes from the arc's end to
                 // its start.
                 Point3d firstPt     = isArcReverse ? pCurve.EndPoint : pCurve.StartPoint;
                 Point3d secondPt    = isArcReverse ? pCurve.StartPoint : pCurve.EndPoint;
-                Point3d midPt       = new Point3d((secondPt[0] + firstPt[0]) / 2, (secondPt[1] + firstPt[1]) / 2, firstPt[2]);
+                Point3d midPt       = new Point3d((secondPt.X + firstPt.X) / 2, (secondPt.Y + firstPt.Y) / 2, firstPt.Z);
 
                 // The parameter halfway between start and end lies at the middle of the arc, so
                 // its distance to the chord midpoint is the arc's height (sagitta).

@@ -40,9 +40,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override int GetHashCode() { return (int)Handle.Value; }
     }
 
-    /// <summary>Named by the plug-ins only in a cast of a vertex enumerator.</summary>
-    public class ObjectIdCollection { }
-
     public sealed class HostApplicationServices
     {
         public static HostApplicationServices Current { get; } = new HostApplicationServices();
@@ -209,7 +206,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Line(Point3d pointer1, Point3d pointer2) { _start = pointer1; _end = pointer2; }
 
-        public double Thickness { get { return 0.0; } }
         public override Point3d StartPoint { get { return _start; } }
         public override Point3d EndPoint { get { return _end; } }
         public override double EndParam { get { return _start.DistanceTo(_end); } }
@@ -249,7 +245,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Radius { get { return _radius; } }
         public double StartAngle { get { return _startAngle; } }
         public double EndAngle { get { return _endAngle; } }
-        public double Thickness { get { return 0.0; } }
         public override double StartParam { get { return _startAngle; } }
         public override double EndParam { get { return _endAngle > _startAngle ? _endAngle : _endAngle + 2 * Math.PI; } }
 

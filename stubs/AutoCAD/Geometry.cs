@@ -31,8 +31,6 @@ namespace Autodesk.AutoCAD.Geometry
         public double Y { get; private set; }
         public double Z { get; private set; }
 
-        public double this[int i] { get { return i == 0 ? X : i == 1 ? Y : Z; } }
-
         public double DistanceTo(Point3d pt) { return (pt - this).Length; }
 
         public bool IsEqualTo(Point3d pt, Tolerance tol) { return DistanceTo(pt) <= tol.EqualPoint; }
