@@ -9,7 +9,7 @@ using Xunit;
 namespace ConnectingCurves002.Tests
 {
     /// <summary>One test a command, each run as the host runs it; BR2O's, the same in both versions, is in Br2oRuleTests.</summary>
-    public class JobTests
+    public class CommandTests
     {
         static readonly string AppKey = HostApplicationServices.Current.UserRegistryProductRootKey + @"\Applications\teltaVik.Utilities.ConnectingCurves";
 

@@ -5,7 +5,7 @@ using Xunit;
 namespace ConnectingCurves001.Tests
 {
     /// <summary>One test a command, each run as the host runs it; BR2O's, the same in both versions, is in Br2oRuleTests.</summary>
-    public class JobTests
+    public class CommandTests
     {
         [Fact]
         public void LoadingPrintsTheBanner()
