@@ -356,7 +356,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                                                 Point3d _startpt = connectingPolyline.GetPointAtParameter(_start);
                                                 Point3d _endpt = connectingPolyline.GetPointAtParameter(_end);
                                                 Point3d _middlept;
-                                                Curve car = null;
+                                                Curve arcOrCircle = null;
                                                 CircularArc3d _ac3d = null;
 
                                                 // If the chain ends where it starts, a circle is
@@ -374,7 +374,7 @@ namespace teltaVik.Utilities.ConnectingCurves
                                                     _endpt = connectingPolyline.GetPointAtParameter(_end / connectingPolyline.NumberOfVertices);
 
                                                     _ac3d = new CircularArc3d(_startpt, _middlept, _endpt);
-                                                    car = new Circle(_ac3d.Center, _ac3d.Normal, _ac3d.Radius);
+                                                    arcOrCircle = new Circle(_ac3d.Center, _ac3d.Normal, _ac3d.Radius);
                                                 }
                                                 else
                                                 {
@@ -405,18 +405,18 @@ namespace teltaVik.Utilities.ConnectingCurves
                                                     // one to the other.
                                                     double angleOnPlane = refVec.AngleOnPlane(basePlane);
 
-                                                    car = new Arc(center, norVec, _ac3d.Radius,
+                                                    arcOrCircle = new Arc(center, norVec, _ac3d.Radius,
                                                         _ac3d.StartAngle + angleOnPlane, _ac3d.EndAngle + angleOnPlane);
                                                 }
 
                                                 // The new arc or circle takes on the entity
                                                 // properties of the chain it replaces, and then the
                                                 // chain is erased.
-                                                car.SetDatabaseDefaults();
-                                                EntityProperty.PropertyCopyTo(dbObj, car);
+                                                arcOrCircle.SetDatabaseDefaults();
+                                                EntityProperty.PropertyCopyTo(dbObj, arcOrCircle);
 
-                                                btr.AppendEntity(car);
-                                                acTrans.AddNewlyCreatedDBObject(car, true);
+                                                btr.AppendEntity(arcOrCircle);
+                                                acTrans.AddNewlyCreatedDBObject(arcOrCircle, true);
                                                 _ac3d.Dispose();
                                                 dbObj.Erase();
                                             }
