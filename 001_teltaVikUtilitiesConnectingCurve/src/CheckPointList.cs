@@ -33,19 +33,19 @@ namespace teltaVik.Utilities.ConnectingCurves
 
         public void add(Point3d pt)
         {    
-            bool flag = false;
+            bool isEqual = false;
             for(int i=0; i<_list.Count; i++)
             {
                 // A point near two stored spots is counted only on the earlier one.
                 if(_list[i]._point.IsEqualTo(pt, _tol))
                 {
                     _list[i]._count++;
-                    flag = true;
+                    isEqual = true;
                     break;
                 }
             }
 
-            if(!flag)
+            if(!isEqual)
             {
                 CheckPoint ckPt = new CheckPoint();
                 ckPt._point = pt;

@@ -107,13 +107,13 @@ namespace teltaVik.Utilities.ConnectingCurves
         }
 
         /// <summary>
-        /// Only the first unjoined curve becomes the start, and flag is never reset, so each call
-        /// forms at most one chain. The start is marked joined at the end so the next call begins
-        /// with another curve.
+        /// Only the first unjoined curve becomes the start, and isFirstFound is never reset, so
+        /// each call forms at most one chain. The start is marked joined at the end so the next
+        /// call begins with another curve.
         /// </summary>
         public bool Run()
         {
-            bool flag = false;
+            bool isFirstFound = false;
             int outerStart = 0;
             SimpleCurveInfo startCurveInfo = null;
             for (int i = 0; i < _curveInfos.Count; i++)
@@ -121,11 +121,11 @@ namespace teltaVik.Utilities.ConnectingCurves
                 bool isReverse = false;
                 if ( !_curveInfos[i]._isJoined)
                 {                    
-                    if ( !flag )
+                    if ( !isFirstFound )
                     {
                         startCurveInfo = _curveInfos[i];
                         
-                        flag = true;
+                        isFirstFound = true;
                         outerStart = i;
                         continue;
                     }                    
