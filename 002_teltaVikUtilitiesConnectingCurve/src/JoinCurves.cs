@@ -277,10 +277,10 @@ namespace teltaVik.Utilities.ConnectingCurves
             // the master id.
             resNewId = ObjectId.Null;
 
-            List<Segment> slaveCurve = GetSegments(_slaveId, _isArcReverse);
+            List<Segment> slaveSegments = GetSegments(_slaveId, _isArcReverse);
             // A slave that yields no segments leaves everything unchanged, and the method still
             // reports success.
-            if (slaveCurve.Count == 0)
+            if (slaveSegments.Count == 0)
             {
                 return true;
             }
@@ -291,8 +291,8 @@ namespace teltaVik.Utilities.ConnectingCurves
             // master's segments with the slave's added before or after them.
             if ((pCurve is Line) || (pCurve is Arc))
             {
-                List<Segment> masterCurve = GetSegments(_masterId, false);
-                if (masterCurve.Count == 0)
+                List<Segment> masterSegments = GetSegments(_masterId, false);
+                if (masterSegments.Count == 0)
                 {
                     return true;
                 }
@@ -311,8 +311,8 @@ namespace teltaVik.Utilities.ConnectingCurves
 
                 // The master's segments always go on at the tail of the empty polyline; only the
                 // slave uses the head or tail choice.
-                AppendVertex(ref newPline, pCurve.OwnerId, ref masterCurve, true);
-                AppendVertex(ref newPline, pCurve.OwnerId, ref slaveCurve, _isTailJoin);
+                AppendVertex(ref newPline, pCurve.OwnerId, ref masterSegments, true);
+                AppendVertex(ref newPline, pCurve.OwnerId, ref slaveSegments, _isTailJoin);
 
                 resNewId = newPline.ObjectId;
             }
@@ -322,21 +322,21 @@ namespace teltaVik.Utilities.ConnectingCurves
                 // The master was opened for read and is opened for write only while the vertices
                 // are added.
                 pPoly.UpgradeOpen();
-                AppendVertex(ref pPoly, pCurve.OwnerId, ref slaveCurve, _isTailJoin);
+                AppendVertex(ref pPoly, pCurve.OwnerId, ref slaveSegments, _isTailJoin);
                 pPoly.DowngradeOpen();
             }
             else if (pCurve is Polyline2d)
             {
                 Polyline2d pPoly = (Polyline2d)pCurve;
                 pPoly.UpgradeOpen();
-                AppendVertex(ref pPoly, pCurve.OwnerId, ref slaveCurve, _isTailJoin);
+                AppendVertex(ref pPoly, pCurve.OwnerId, ref slaveSegments, _isTailJoin);
                 pPoly.DowngradeOpen();
             }
             else if (pCurve is Polyline3d)
             {
                 Polyline3d pPoly = (Polyline3d)pCurve;
                 pPoly.UpgradeOpen();
-                AppendVertex(ref pPoly, pCurve.OwnerId, ref slaveCurve, _isTailJoin);
+                AppendVertex(ref pPoly, pCurve.OwnerId, ref slaveSegments, _isTailJoin);
                 pPoly.DowngradeOpen();
             }
 
